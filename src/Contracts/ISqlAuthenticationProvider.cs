@@ -1,0 +1,9 @@
+/*
+ * Empty class in the contracts namespace with no members.
+ */
+namespace Administration.Data.Contracts
+{
+    public class ISqlAuthenticationProvider
+    {
+    }
+}

@@ -1,0 +1,11 @@
+using Administration.Data.Models.Structure;
+
+namespace Administration.Data.Contracts
+{
+    public interface IUserStatusDataService
+    {
+        Task<List<UserStatus>> GetAllUserStatuses();
+        Task<List<UserStatus>> GetUserStatuses(Guid organisationId);
+        Task<UserStatus> GetUserStatus(Guid userStatusId);
+    }
+}

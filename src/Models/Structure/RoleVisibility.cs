@@ -1,0 +1,9 @@
+namespace Administration.Data.Models.Structure;
+
+public enum RoleVisibility
+{
+    Self,
+    Group,
+    Organisation,
+    External
+}

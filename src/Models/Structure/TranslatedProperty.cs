@@ -1,0 +1,6 @@
+using System.Collections.Generic;
+
+namespace Administration.Data.Models.Structure {
+    public class TranslatedProperty : Dictionary<string, string> {
+    }
+}

@@ -29,7 +29,7 @@ namespace Administration.Data.Contracts
         /// <param name="query">The query to execute.</param>
         /// <param name="parameters">Optional parameters for the query.</param>
         /// <returns>The result of the query.</returns>
-        Task<T> ExecuteQueryAsync<T>(string query, SqlParameter[] parameters = null) where T : new();
+        Task<T> ExecuteQueryAsync<T>(string query, params SqlParameter[] parameters) where T : new();
 
         /// <summary>
         /// Executes a query on the database and maps the full result set onto 
@@ -39,7 +39,7 @@ namespace Administration.Data.Contracts
         /// <param name="query">The query to execute.</param>
         /// <param name="parameters">Optional parameters for the query.</param>
         /// <returns>The result of the query.</returns>
-        T ExecuteQuery<T>(string query, SqlParameter[] parameters = null) where T : new();
+        T ExecuteQuery<T>(string query, params SqlParameter[] parameters) where T : new();
 
         /// <summary>
         /// Executes a query on the database and maps the full result set onto
@@ -52,13 +52,19 @@ namespace Administration.Data.Contracts
         Task<List<T>> ExecuteListQueryAsync<T>(string query, SqlParameter[] parameters = null, int? timeout = null) where T : new();
 
         /// <summary>
+        /// Executes a query on the database and maps the full result set onto
+        /// a list of objects of outbound type T, with the parameters given one by one.
+        /// </summary>
+        Task<List<T>> ExecuteListQueryAsync<T>(string query, params SqlParameter[] parameters) where T : new();
+
+        /// <summary>
         /// Executes a scalar query asynchronously on the database connection and returns the result as the specified type.
         /// </summary>
         /// <typeparam name="T">The type of the result to return.</typeparam>
         /// <param name="query">The query to execute.</param>
         /// <param name="parameters">Optional parameters for the query.</param>
         /// <returns>The result of the query as the specified type.</returns>
-        Task<T> ExecuteScalarAsync<T>(string query, SqlParameter[] parameters = null);
+        Task<T> ExecuteScalarAsync<T>(string query, params SqlParameter[] parameters);
 
         /// <summary>
         /// Executes a scalar query on the database connection and returns the result as the specified type.
@@ -67,28 +73,28 @@ namespace Administration.Data.Contracts
         /// <param name="query">The query to execute.</param>
         /// <param name="parameters">Optional parameters for the query.</param>
         /// <returns>The result of the query as the specified type.</returns>
-        T ExecuteScalar<T>(string query, SqlParameter[] parameters = null);
+        T ExecuteScalar<T>(string query, params SqlParameter[] parameters);
 
         /// <summary>
         /// Executes a query with no return type asynchronously on the database connection.
         /// </summary>
         /// <param name="query">The query to execute.</param>
         /// <param name="parameters">Optional parameters for the query.</param>
-        Task ExecuteNonQueryAsync(string query, SqlParameter[] parameters = null);
+        Task ExecuteNonQueryAsync(string query, params SqlParameter[] parameters);
 
         /// <summary>
         /// Executes a non-query stored procedure asynchronously on the database connection.
         /// </summary>
         /// <param name="query">The stored procedure to execute.</param>
         /// <param name="parameters">Optional parameters for the stored procedure.</param>
-        Task ExecuteNonQueryStoredProcedureAsync(string query, SqlParameter[] parameters = null);
+        Task ExecuteNonQueryStoredProcedureAsync(string query, params SqlParameter[] parameters);
 
         /// <summary>
         /// Executes a non-query stored procedure on the database connection.
         /// </summary>
         /// <param name="query">The stored procedure to execute.</param>
         /// <param name="parameters">Optional parameters for the stored procedure.</param>
-        void ExecuteNonQueryStoredProcedure(string query, SqlParameter[] parameters = null);
+        void ExecuteNonQueryStoredProcedure(string query, params SqlParameter[] parameters);
 
         /// <summary>
         /// Executes a scalar query stored procedure asynchronously on the database connection and returns the result as the specified type.
@@ -97,7 +103,7 @@ namespace Administration.Data.Contracts
         /// <param name="storedProcedure">The stored procedure to execute.</param>
         /// <param name="parameters">Optional parameters for the stored procedure.</param>
         /// <returns>The result of the query as the specified type.</returns>
-        Task<T> ExecuteScalarStoredProcedureAsync<T>(string storedProcedure, SqlParameter[] parameters = null);
+        Task<T> ExecuteScalarStoredProcedureAsync<T>(string storedProcedure, params SqlParameter[] parameters);
 
         /// <summary>
         /// Executes a scalar query stored procedure on the database connection and returns the result as the specified type.
@@ -106,7 +112,7 @@ namespace Administration.Data.Contracts
         /// <param name="storedProcedure">The stored procedure to execute.</param>
         /// <param name="parameters">Optional parameters for the stored procedure.</param>
         /// <returns>The result of the query as the specified type.</returns>
-        T ExecuteScalarStoredProcedure<T>(string storedProcedure, SqlParameter[] parameters = null);
+        T ExecuteScalarStoredProcedure<T>(string storedProcedure, params SqlParameter[] parameters);
 
         /// <summary>
         /// Executes a query stored procedure asynchronously on the database connection and maps the full result set onto 
@@ -116,7 +122,7 @@ namespace Administration.Data.Contracts
         /// <param name="storedProcedure">The stored procedure to execute.</param>
         /// <param name="parameters">Optional parameters for the stored procedure.</param>
         /// <returns>The result of the query as a list.</returns>
-        Task<List<T>> ExecuteListQueryStoredProcedureAsync<T>(string storedProcedure, SqlParameter[] parameters = null) where T : new();
+        Task<List<T>> ExecuteListQueryStoredProcedureAsync<T>(string storedProcedure, params SqlParameter[] parameters) where T : new();
 
         /// <summary>
         /// Executes a query stored procedure on the database connection and maps the full result set onto 
@@ -126,7 +132,7 @@ namespace Administration.Data.Contracts
         /// <param name="storedProcedure">The stored procedure to execute.</param>
         /// <param name="parameters">Optional parameters for the stored procedure.</param>
         /// <returns>The result of the query as a list.</returns>
-        List<T> ExecuteListQueryStoredProcedure<T>(string storedProcedure, SqlParameter[] parameters = null) where T : new();
+        List<T> ExecuteListQueryStoredProcedure<T>(string storedProcedure, params SqlParameter[] parameters) where T : new();
 
         /// <summary>
         /// Executes a scalar query stored procedure asynchronously on the database connection and maps the full result set onto 
@@ -136,7 +142,7 @@ namespace Administration.Data.Contracts
         /// <param name="storedProcedure">The stored procedure to execute.</param>
         /// <param name="parameters">Optional parameters for the stored procedure.</param>
         /// <returns>The result of the query as a list.</returns>
-        Task<List<T>> ExecuteListScalarQueryStoredProcedureAsync<T>(string storedProcedure, SqlParameter[] parameters = null);
+        Task<List<T>> ExecuteListScalarQueryStoredProcedureAsync<T>(string storedProcedure, params SqlParameter[] parameters);
 
         /// <summary>
         /// Executes a scalar query stored procedure on the database connection and maps the full result set onto 
@@ -146,7 +152,7 @@ namespace Administration.Data.Contracts
         /// <param name="storedProcedure">The stored procedure to execute.</param>
         /// <param name="parameters">Optional parameters for the stored procedure.</param>
         /// <returns>The result of the query as a list.</returns>
-        List<T> ExecuteListScalarQueryStoredProcedure<T>(string storedProcedure, SqlParameter[] parameters = null);
+        List<T> ExecuteListScalarQueryStoredProcedure<T>(string storedProcedure, params SqlParameter[] parameters);
 
         /// <summary>
         /// Executes a scalar query stored procedure asynchronously on the database connection and maps the full result set onto 
@@ -156,7 +162,7 @@ namespace Administration.Data.Contracts
         /// <param name="storedProcedure">The stored procedure to execute.</param>
         /// <param name="parameters">Optional parameters for the stored procedure.</param>
         /// <returns>The result of the query as a list.</returns>
-        Task<List<T>> ExecuteListScalarQueryAsync<T>(string storedProcedure, SqlParameter[] parameters = null);
+        Task<List<T>> ExecuteListScalarQueryAsync<T>(string storedProcedure, params SqlParameter[] parameters);
 
         /// <summary>
         /// Executes a scalar query stored procedure on the database connection and maps the full result set onto 
@@ -166,6 +172,6 @@ namespace Administration.Data.Contracts
         /// <param name="storedProcedure">The stored procedure to execute.</param>
         /// <param name="parameters">Optional parameters for the stored procedure.</param>
         /// <returns>The result of the query as a list.</returns>
-        List<T> ExecuteListScalarQuery<T>(string storedProcedure, SqlParameter[] parameters = null);
+        List<T> ExecuteListScalarQuery<T>(string storedProcedure, params SqlParameter[] parameters);
     }
 }

@@ -1,6 +1,4 @@
 using Administration.Data.Contracts;
-using Administration.Data.Entities;
-using Administration.Data.Helpers;
 using Administration.Data.Models;
 using Administration.Data.Models.DTO;
 using Administration.Data.Models.Structure;

@@ -10,7 +10,6 @@ using System.Threading.Tasks;
 using Administration.Data.Contracts;
 using Administration.Data.Models;
 using Administration.Data.Models.DTO;
-using Administration.Data.Models.Requests;
 using Administration.Data.Models.Structure;
 using Administration.Data.Services;
 using ClosedXML.Excel;
@@ -22,7 +21,6 @@ using User = Administration.Data.Models.Structure.User;
 using Group = Administration.Data.Models.Structure.Group;
 using Microsoft.Extensions.Logging;
 using System.Threading;
-using Synemex.Apprenticeships.Core.Models;
 
 
 namespace Administration.Data.Services

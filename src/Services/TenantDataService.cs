@@ -16,6 +16,8 @@ namespace Administration.Data.Services
         private readonly IConnectionProvider _connectionProvider;
         private const string TenantCreateSP = "sp_TenantCreate";
         private const string TenantLanguagesUpdateSP = "sp_TenantLanguagesUpdate";
+        private const string TenantDeleteSP = "sp_TenantDelete";
+        private const string TenantDeleteAllDataSP = "sp_TenantDeleteAllData";
         private readonly JsonSerializerOptions _jsonSerializerOptions;
         private readonly ILogger _logger;
         private readonly ITerminologyDataService _terminologyDataService;
@@ -45,6 +47,25 @@ SELECT [TenantId]
   FROM [dbo].[Tenants]
 WHERE TenantId = @TenantId
 FOR JSON PATH, WITHOUT_ARRAY_WRAPPER
+";
+
+        private const string GetTenantsSQL = @"
+SELECT [TenantId]
+      ,[TenantName]
+      ,[PrimaryUrl]
+      ,[TenantDescription]
+      ,[TenantShortName]
+      ,[ApigatewayUrl]
+  FROM [dbo].[Tenants]
+FOR JSON PATH
+";
+
+        private const string UpdateTenantSQL = @"
+UPDATE [dbo].[Tenants]
+   SET [TenantName] = @TenantName
+      ,[TenantDescription] = @TenantDescription
+      ,[PrimaryUrl] = @PrimaryUrl
+ WHERE [TenantId] = @TenantId
 ";
 
         public TenantDataService(
@@ -93,6 +114,60 @@ FOR JSON PATH, WITHOUT_ARRAY_WRAPPER
             return _connectionProvider.ExecuteScalarStoredProcedure<Guid>(
                 TenantCreateSP,
                 tenantSqlParameters.ToArray());
+        }
+
+        public async Task<List<Tenant>> GetTenants()
+        {
+            return await _connectionProvider.ExecuteListQueryAsync<Tenant>(GetTenantsSQL);
+        }
+
+        public async Task<Tenant> UpdateTenant(Guid tenantId, Tenant tenant)
+        {
+            await _connectionProvider.ExecuteNonQueryAsync(UpdateTenantSQL,
+                new SqlParameter("TenantId", tenantId.ToString()),
+                new SqlParameter("TenantName", (object)tenant.TenantName ?? DBNull.Value),
+                new SqlParameter("TenantDescription", (object)tenant.TenantDescription ?? DBNull.Value),
+                new SqlParameter("PrimaryUrl", (object)tenant.PrimaryUrl ?? DBNull.Value));
+            return await GetTenant(tenantId);
+        }
+
+        public async Task DeleteTenant(Guid tenantId)
+        {
+            await _connectionProvider.ExecuteNonQueryStoredProcedureAsync(TenantDeleteSP, new SqlParameter("tenantId", tenantId));
+        }
+
+        public async Task DeleteTenantAndAllData(Guid tenantId)
+        {
+            await _connectionProvider.ExecuteNonQueryStoredProcedureAsync(TenantDeleteAllDataSP, new SqlParameter("tenantId", tenantId));
+        }
+
+        /// <summary>
+        /// Writes the tenant and its languages as one JSON document, the form ImportTenant reads.
+        /// </summary>
+        public async Task<Stream> ExportTenant(Guid tenantId)
+        {
+            var export = new TenantExport
+            {
+                Tenant = await GetTenant(tenantId),
+                Languages = await GetTenantLanguages(tenantId)
+            };
+            var stream = new MemoryStream();
+            await JsonSerializer.SerializeAsync(stream, export, _jsonSerializerOptions);
+            stream.Position = 0;
+            return stream;
+        }
+
+        public async Task ImportTenant(Guid tenantId, Stream tenant)
+        {
+            var import = await JsonSerializer.DeserializeAsync<TenantExport>(tenant, _jsonSerializerOptions);
+            await UpdateTenant(tenantId, import.Tenant);
+            await UpdateTenantLanguages(tenantId, import.Languages);
+        }
+
+        private class TenantExport
+        {
+            public Tenant Tenant { get; set; }
+            public List<LocalizationModel> Languages { get; set; }
         }
 
         public async Task<Tenant> GetTenant(Guid tenantId)

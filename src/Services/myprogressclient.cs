@@ -47,5 +47,31 @@ namespace Administration.Data.Services
             return responseAsString;
 
         }
+
+        /// <summary>
+        /// Reads from the API with a GET, carrying the content as a JSON body when there is any.
+        /// </summary>
+        public async Task<string> FetchAsync(string systemUrl, string apiUrl, string authToken, string content = "")
+        {
+            var url = $"{HttpUtility.UrlDecode(systemUrl)}/{apiUrl}";
+            using var request = new HttpRequestMessage(HttpMethod.Get, url);
+            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", authToken);
+            if (!string.IsNullOrEmpty(content))
+            {
+                request.Content = new StringContent(content, Encoding.UTF8, "application/json");
+            }
+            var sw = Stopwatch.StartNew();
+            var response = await _httpClient.SendAsync(request);
+            sw.Stop();
+            _logger.LogInformation("Fetched {@Url} for system {@SystemUrl} in {Elapsed:000} ms.", url, systemUrl, sw.ElapsedMilliseconds);
+
+            var responseAsString = await response.Content.ReadAsStringAsync();
+            if (!response.IsSuccessStatusCode)
+            {
+                _logger.LogError("Fetch from {@Url} for system {@SystemUrl} was not successful. Error {Error}", url, systemUrl, responseAsString);
+            }
+
+            return responseAsString;
+        }
     }
 }

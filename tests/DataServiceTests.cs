@@ -166,7 +166,8 @@ public class DataServiceTests
         Assert.Equal(3, await groups.RemoveAllUsersFromGroup("G1", North.Id.ToString()));
         Assert.Equal(3, await groups.RemoveUserFromGroupByUserId3("G1", "E7", North.Id.ToString()));
         Assert.Equal(1, await groups.DeleteGroupByIdentifier("G1", North.Id.ToString()));
-        Assert.Equal(0, await new Library().Get<IGroupDataService>().DeleteGroupByIdentifier("G9", North.Id.ToString()));
+        using var empty = new Library();
+        Assert.Equal(0, await empty.Get<IGroupDataService>().DeleteGroupByIdentifier("G9", North.Id.ToString()));
 
         Assert.Equal("E7", library.Database.Value(library.Database.Sent[1].Sql, "userId3"));
         Assert.Equal(GroupId, library.Database.Value("sp_GroupDelete", "groupId"));
@@ -183,7 +184,8 @@ public class DataServiceTests
         Assert.Equal("Group", (await groupTypes.GetGroupTypeByReferenceAndOrg("Unknown", North.OrganisationId)).Reference);
         Assert.Equal("Group", (await groupTypes.GetGroupTypeByIdAndOrg(Guid.NewGuid(), North.OrganisationId)).Reference);
         Assert.Equal(2, (await groupTypes.GetAllGroupTypesNonHierarchichal()).Count);
-        Assert.Null(await new Library().Get<IGroupTypeDataService>().GetGroupTypeByReferenceAndOrg("Cohort", North.OrganisationId));
+        using var empty = new Library();
+        Assert.Null(await empty.Get<IGroupTypeDataService>().GetGroupTypeByReferenceAndOrg("Cohort", North.OrganisationId));
         Assert.Equal(North.OrganisationId, library.Database.Value(library.Database.Sent[0].Sql, "organisationId"));
     }
 

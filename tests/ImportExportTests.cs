@@ -91,6 +91,7 @@ public class ImportExportTests
             (With(5, "ann@@north"), "Error", "Email cannot contain invalid special characters."),
             (With(7, "Pilot"), "Error", "MainRole: The role 'Pilot' does not exist in the organisation."),
             (With(6, "SOUTH"), "Error", "OrgReference: No organisation can be found with this reference."),
+            (With(8, "Gone"), "Error", "UserStatus: The user status 'Gone' does not exist."),
             (With(14, "G9"), "Error", "GroupReference: Group with reference G9 doesn't exist."),
             (With(12, "x1"), "Error", "Custom Property: The value 'x1' for custom property 'Badge' does not match the required format."),
             (With(12, ""), "Error", "Custom Property: The custom property 'Badge' is mandatory. Please add a value for your default language."),
@@ -104,11 +105,12 @@ public class ImportExportTests
         Assert.Empty(results[0].Messages);
         Assert.Equal(North.RoleId, results[0].ImportObject.RoleId);
         Assert.Equal(North.OrganisationId, results[0].ImportObject.OrganisationId);
+        Assert.Equal(North.StatusId, results[0].ImportObject.UserStatusId);
         for (var i = 1; i < expected.Length; i++)
         {
             Assert.Contains(results[i].Messages, m => m.MessageType == expected[i].Type && m.Message == expected[i].Message);
         }
-        Assert.Equal(North.UserId, results[8].ImportObject.UserId);
+        Assert.Equal(North.UserId, results[9].ImportObject.UserId);
         Assert.Equal("U-404", library.Database.Value(library.Database.Sent.Single(s => s.Sql.Contains("@UserIdentifier")).Sql, "userIdentifier"));
     }
 

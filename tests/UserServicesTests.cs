@@ -83,31 +83,6 @@ public class UserServicesTests
     }
 
     [Fact]
-    public async Task UserStatuses_FeedTheValidationOfUserStatusName()
-    {
-        using var library = new Library(North.Answer);
-        var service = library.Get<IImportExportService>();
-        var template = await service.GenerateImportTemplate<UserRecord>(North.Id.ToString(), North.OrganisationId.ToString());
-        using var workbook = new XLWorkbook(new MemoryStream(template));
-        var sheet = workbook.Worksheet(1);
-        string[] row = ["", "Ann", "", "Lee", "", "ann@north.example", "NORTH", "Student", "Active", "", "", "no", "42", ""];
-        for (var column = 0; column < row.Length; column++)
-        {
-            sheet.Cell(2, column + 1).Value = row[column];
-            sheet.Cell(3, column + 1).Value = column == 8 ? "Gone" : row[column];
-        }
-        var filled = new MemoryStream();
-        workbook.SaveAs(filled);
-        filled.Position = 0;
-
-        var results = await service.ValidateImportRecordsFromStream<UserRecord>(filled, North.Id.ToString(), North.OrganisationId.ToString());
-
-        Assert.Equal(North.StatusId, results[0].ImportObject.UserStatusId);
-        Assert.DoesNotContain(results[0].Messages, m => m.MessageType == "Error");
-        Assert.Contains(results[1].Messages, m => m.Message == "UserStatus: The user status 'Gone' does not exist.");
-    }
-
-    [Fact]
     public async Task UserImportTemplate_MarksTheMandatoryCustomPropertyInTheDefaultLanguage()
     {
         using var library = new Library(North.Answer);

@@ -98,6 +98,7 @@ public class ImportExportTests
             (With(3, ""), "Error", "LastName is required for language: English"),
             (With(5, "known@north.example"), "Information", "Email: A user with this email exists. This will update the existing user."),
             (With(0, "U-404"), "Warning", "UserIdentifier: A user with this identifier doesn't exist. Please update or continue to create a new user"),
+            ([.. GoodRow, "", "", "", "", "a note past the last header"], null, null),
         };
 
         var results = await Validate(library, expected.Select(e => e.Row));
@@ -108,7 +109,8 @@ public class ImportExportTests
         Assert.Equal(North.StatusId, results[0].ImportObject.UserStatusId);
         for (var i = 1; i < expected.Length; i++)
         {
-            Assert.Contains(results[i].Messages, m => m.MessageType == expected[i].Type && m.Message == expected[i].Message);
+            if (expected[i].Type is null) Assert.Empty(results[i].Messages);
+            else Assert.Contains(results[i].Messages, m => m.MessageType == expected[i].Type && m.Message == expected[i].Message);
         }
         Assert.Equal(North.UserId, results[9].ImportObject.UserId);
         Assert.Equal("U-404", library.Database.Value(library.Database.Sent.Single(s => s.Sql.Contains("@UserIdentifier")).Sql, "userIdentifier"));

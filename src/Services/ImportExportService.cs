@@ -1035,7 +1035,7 @@ namespace Administration.Data.Services
 
                 for (int i = 0; i < dataTable.Columns.Count; i++)
                 {
-                    var headerName = headerRow[i]?.ToString() ?? $"Column{i}";
+                    var headerName = headerRow.IsNull(i) ? $"Column{i}" : headerRow[i].ToString();
                     headers.Add(headerName);
                 }
 

@@ -1,6 +1,8 @@
 using Administration.Data.Contracts;
 using Administration.Data.Models;
 using Administration.Data.Models.Structure;
+using Administration.Data.Providers;
+using Microsoft.Extensions.DependencyInjection;
 using Synemex.Tenant.Core.Models;
 using Xunit;
 
@@ -66,6 +68,8 @@ public class DataServiceTests
         Assert.Equal(parent, library.Database.Value("sp_OrganisationReparent", "parentId"));
         Assert.Equal(North.OrganisationId, library.Database.Value("sp_OrganisationDelete", "organisationId"));
         Assert.Contains(library.Logs.GetSnapshot(), l => l.Message.Contains("for reporting dw"));
+        // MyProgress cannot be reached; the MyUsers copy is still tried after it.
+        Assert.Equal(3, library.Logs.GetSnapshot().Count(l => l.Category.EndsWith(".MyusersUserDataService")));
     }
 
     [Fact]
@@ -108,6 +112,8 @@ public class DataServiceTests
         Assert.Equal(GroupId, library.Database.Value("sp_GroupUpdate", "groupId"));
         Assert.Equal("Cohort A", updated.Name["English"]);
         Assert.Equal(GroupId, library.Database.Value("sp_GroupDelete", "groupId"));
+        // MyProgress cannot be reached; the MyUsers copy is still tried after it.
+        Assert.Equal(4, library.Logs.GetSnapshot().Count(l => l.Category.EndsWith(".MyusersUserDataService")));
     }
 
     [Fact]
@@ -142,7 +148,7 @@ public class DataServiceTests
         Assert.Equal("Cohort A", (await groups.GetGroupByName("Cohort A")).Name["English"]);
         Assert.Single(await groups.GetGroupsByTenantId(North.Id));
         Assert.Single(await groups.GetGroupByTypeAndOrganisation(North.OrganisationId, Guid.NewGuid()));
-        Assert.Equal("NORTH", Assert.Single(await groups.GetGroupsByTenantIdPaginated(North.Id.ToString(), 0, 10)).ParentReference);
+        Assert.Equal("NORTH", Assert.Single(await groups.GetGroupsByTenantIdPaginated(North.Id.ToString(), 2, 25)).ParentReference);
         Assert.Equal("G1", (await groups.GetGroupByReferenceInHierarchyAsync("G1", North.Id.ToString())).GroupId1);
         Assert.Equal(GroupId, await groups.GetGroupIdByReferenceAsync("G1"));
         Assert.True(await groups.ReferenceExists("G1"));
@@ -154,6 +160,9 @@ public class DataServiceTests
 
         Assert.Equal("G1", library.Database.Value(library.Database.Sent.Single(s => s.Sql.Contains("WHERE g.SystemId IN(@Reference0)")).Sql, "@Reference0"));
         Assert.Equal(North.RoleId, library.Database.Value(library.Database.Sent.Last().Sql, "roleId"));
+        var paged = library.Database.Sent.Single(s => s.Parameters.Any(p => p.ParameterName == "pageSize"));
+        Assert.Contains("OFFSET (@pageNumber)*@pageSize ROWS", paged.Sql);
+        Assert.Contains("FETCH NEXT @pageSize ROWS ONLY", paged.Sql);
     }
 
     [Fact]
@@ -192,11 +201,14 @@ public class DataServiceTests
     [Fact]
     public async Task Roles_AreReadInTheHierarchy_WithOneParameterAReference()
     {
-        using var library = new Library(North.Answer);
+        var outside = new RecordingConnectionProvider { Answer = North.Answer };
+        using var library = new Library(North.Answer, s => s.AddScoped<NoHierachyRLSConnectionProvider>(_ => outside));
         var roles = library.Get<IRoleDataService>();
 
         Assert.Equal("Student", Assert.Single(await roles.GetRoles(North.OrganisationId)).Reference);
         Assert.Single(await roles.GetAllRolesNonHierarchy());
+        Assert.Single(await roles.GetRolesNonHierarchy(North.OrganisationId));
+        Assert.Equal(2, outside.Sent.Count);
         Assert.Single(await roles.GetRolesByReferences(["Student", "Tutor"], North.OrganisationId.ToString()));
 
         var (sql, parameters) = library.Database.Sent.Last();

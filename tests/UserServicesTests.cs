@@ -25,8 +25,8 @@ public class UserServicesTests
         Assert.Equal(North.UserId, created.UserId);
         var stored = JsonDocument.Parse((string)library.Database.Value("sp_UserCreate", "user")).RootElement;
         Assert.Equal("ann@north.example", stored.GetProperty("email").GetString());
-        Assert.Contains(library.Logs.GetSnapshot(), l => l.Message.Contains($"copying new user {North.UserId}"));
         Assert.Contains(library.Logs.GetSnapshot(), l => l.Message.Contains($"user record {North.UserId} for reporting"));
+        Assert.Equal(2, library.Logs.GetSnapshot().Count(l => l.Message.Contains($"copying new user {North.UserId}")));
         var (request, _) = Assert.Single(library.Requests);
         Assert.Equal($"https://north.example/api/users/{North.UserId}/sendverification", request.RequestUri.ToString());
         Assert.Equal("token", request.Headers.Authorization.Parameter);
@@ -46,6 +46,8 @@ public class UserServicesTests
         Assert.Contains("new@north.example", (string)library.Database.Value("sp_UserUpdate", "user"));
         Assert.Equal("ann@north.example", updated.Email);
         Assert.Equal(North.UserId, library.Database.Value("sp_UserDelete", "userId"));
+        // MyProgress cannot be reached; the MyUsers copy is still tried after it.
+        Assert.Equal(2, library.Logs.GetSnapshot().Count(l => l.Category.EndsWith(".MyusersUserDataService")));
     }
 
     [Fact]

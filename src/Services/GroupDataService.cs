@@ -191,8 +191,8 @@ namespace Administration.Data.Services
 		INNER JOIN Organisations o on o.OrganisationId = gpList.OrganisationId
         WHERE gpList.TenantId = @tenantid
         ORDER BY Name
-        OFFSET (0)*10 ROWS
-        FETCH NEXT 10 ROWS ONLY
+        OFFSET (@pageNumber)*@pageSize ROWS
+        FETCH NEXT @pageSize ROWS ONLY
         FOR JSON PATH
 ";
 
@@ -430,6 +430,10 @@ namespace Administration.Data.Services
             try
             {
                 await _myprogressUserDataService.UpdateGroup(id, group.OrganisationId, group, tenantId);
+            }
+            catch { }
+            try
+            {
                 await _myusersUserDataService.UpdateGroup(id, group.OrganisationId, group, tenantId);
             }
             catch { }
@@ -454,6 +458,10 @@ namespace Administration.Data.Services
             try
             {
                 await _myprogressUserDataService.CreateGroup(groupId, group.OrganisationId, group, tenantId);
+            }
+            catch { }
+            try
+            {
                 await _myusersUserDataService.CreateGroup(groupId, group.OrganisationId, userId, group, tenantId);
             }
             catch { }
@@ -473,7 +481,15 @@ namespace Administration.Data.Services
             try
             {
                 await _myprogressUserDataService.DeleteOrganisationGroup(id, tenantId);
+            }
+            catch { }
+            try
+            {
                 await _myusersUserDataService.DeleteOrgOrGroup(id, tenantId);
+            }
+            catch { }
+            try
+            {
                 await _repoReportingDataService.DeleteGroup(id, tenantId);
             }
             catch { }
@@ -520,6 +536,10 @@ where [Reference] = @GroupReference
             try
             {
                 await _myprogressUserDataService.CreateGroup(groupId, group.OrganisationId, group, tenantId);
+            }
+            catch { }
+            try
+            {
                 await _myusersUserDataService.CreateGroup(groupId, group.OrganisationId, creatorId, group, tenantId);
             }
             catch { }

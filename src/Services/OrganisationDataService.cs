@@ -139,6 +139,13 @@ FOR JSON PATH, WITHOUT_ARRAY_WRAPPER";
             try
             {
                 await _myprogressUserDataService.CreateOrganisation(orgId.Value, parentId, model, tenantId);
+            }
+            catch
+            {
+                // ignored
+            }
+            try
+            {
                 await _myusersUserDataService.CreateOrganisation(orgId.Value, parentId, tenantId, userId, model, tenantId);
             }
             catch
@@ -165,7 +172,19 @@ FOR JSON PATH, WITHOUT_ARRAY_WRAPPER";
         try
         {
             await _myprogressUserDataService.DeleteOrganisationGroup(id, tenantId);
+        }
+        catch{ 
+            //ignored 
+        }
+        try
+        {
             await _myusersUserDataService.DeleteOrgOrGroup(id, tenantId);
+        }
+        catch{ 
+            //ignored 
+        }
+        try
+        {
             await _repoReportingDataService.DeleteOrganisationById(id, tenantId);
         }
         catch{ 
@@ -254,6 +273,12 @@ FOR JSON PATH, WITHOUT_ARRAY_WRAPPER";
             try
             {
                 await _myprogressUserDataService.UpdateOrganisation(id, model, tenantId);
+            }
+            catch { 
+                // ignored 
+            }
+            try
+            {
                 await _myusersUserDataService.UpdateOrganisation(id, model, tenantId);
             }
             catch { 

@@ -73,7 +73,7 @@ FOR JSON PATH, WITHOUT_ARRAY_WRAPPER
 
         public async Task<List<Role>> GetRolesNonHierarchy(Guid organisationId)
         {
-            return await _connectionProvider.ExecuteListQueryAsync<Role>(GetRolesSQL, new SqlParameter[]
+            return await _noHierachyConnectionProvider.ExecuteListQueryAsync<Role>(GetRolesSQL, new SqlParameter[]
                     {
                         new SqlParameter("organisationId", organisationId),
                     });

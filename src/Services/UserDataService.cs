@@ -224,6 +224,10 @@ FOR JSON PATH
             try
             {
                 await _myprogressUserDataService.UpdateUser(user, id, user.OrganisationId, tenant, orgininalOrganisationId);
+            }
+            catch { }
+            try
+            {
                 await _myusersUserDataService.UpdateUser(user, id, user.OrganisationId.ToString(), tenant);
             }
             catch { }
@@ -256,7 +260,15 @@ FOR JSON PATH
             try
             {
                 await _myprogressUserDataService.DeleteUser(id, tenantId);
+            }
+            catch { }
+            try
+            {
                 await _myusersUserDataService.DeleteUser(id, tenantId, deleter);
+            }
+            catch { }
+            try
+            {
                 await _repoReportingDataService.DeleteUser(id, tenantId);
             }
             catch { }
@@ -293,8 +305,8 @@ FOR JSON PATH
         }
 
         /// <summary>
-        /// Stores a new user, copies it to MyProgress, MyUsers and reporting (a copy that fails does
-        /// not stop the create), then sends the verification when asked.
+        /// Stores a new user, copies it to MyProgress, MyUsers and reporting (a copy that fails stops
+        /// neither the create nor the other copies), then sends the verification when asked.
         /// </summary>
         private async Task<User> Create(IConnectionProvider provider, Func<Guid, Task<User>> readBack, User user, string authToken, string tenantId, bool sendVerifcation)
         {
@@ -305,6 +317,13 @@ FOR JSON PATH
             {
                 string userId2 = string.IsNullOrEmpty(user.ExternalIdentifier) ? "" : user.ExternalIdentifier;
                 await _myprogressUserDataService.CreateUser(user, userId, userId2, user.OrganisationId, user.Email, user.Email, tenantId, "student");
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, $"Problem copying new user {userId}");
+            }
+            try
+            {
                 await _myusersUserDataService.CreateUser(user, userId, user.OrganisationId.ToString(), user.Email, user.Email, tenantId);
             }
             catch (Exception ex)

@@ -114,6 +114,12 @@ public class ImportExportTests
         }
         Assert.Equal(North.UserId, results[9].ImportObject.UserId);
         Assert.Equal("U-404", library.Database.Value(library.Database.Sent.Single(s => s.Sql.Contains("@UserIdentifier")).Sql, "userIdentifier"));
+
+        using var twoMandatory = new Library((sql, p) => sql.Contains("vw_UserCustomProperty_Get")
+            ? $$"""[{"CustomPropertyId":"{{North.BadgeId}}","Reference":"Badge","Mandatory":true},{"CustomPropertyId":"{{Guid.NewGuid()}}","Reference":"Code","Mandatory":true}]"""
+            : Database(sql, p));
+        Assert.Equal("Custom Property: The custom property 'Code' is mandatory. Please add a value for your default language.",
+            Assert.Single(Assert.Single(await Validate(twoMandatory, [GoodRow])).Messages).Message);
     }
 
     [Fact]

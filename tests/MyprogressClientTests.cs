@@ -15,7 +15,7 @@ public class MyprogressClientTests
         {
             var body = request.Content == null ? null : await request.Content.ReadAsStringAsync(cancellationToken);
             Requests.Add((request.Method, request.RequestUri.ToString(), request.Headers.Authorization?.ToString(), body));
-            return new HttpResponseMessage(Requests.Count == 3 ? HttpStatusCode.NotFound : HttpStatusCode.OK)
+            return new HttpResponseMessage(Requests.Count == 4 ? HttpStatusCode.NotFound : HttpStatusCode.OK)
             {
                 Content = new StringContent($"answer {Requests.Count}")
             };
@@ -30,11 +30,13 @@ public class MyprogressClientTests
 
         var get = await client.SendAsync("https%3A%2F%2Fmp.example", "api/users", "token1");
         var post = await client.SendAsync("https://mp.example", "api/verify", "token2", "{\"id\":1}");
-        var fetch = await client.FetchAsync("https://mp.example", "api/missing", "token3", "{\"id\":2}");
+        var fetch = await client.FetchAsync("https://mp.example", "api/found", "token3", "{\"id\":2}");
+        // The fourth answer is an error: it is thrown, not returned as an answer.
+        await Assert.ThrowsAsync<HttpRequestException>(() => client.SendAsync("https://mp.example", "api/missing", "token4"));
 
         Assert.Equal((HttpMethod.Get, "https://mp.example/api/users", "Bearer token1", null), handler.Requests[0]);
         Assert.Equal((HttpMethod.Post, "https://mp.example/api/verify", "Bearer token2", "{\"id\":1}"), handler.Requests[1]);
-        Assert.Equal((HttpMethod.Get, "https://mp.example/api/missing", "Bearer token3", "{\"id\":2}"), handler.Requests[2]);
+        Assert.Equal((HttpMethod.Get, "https://mp.example/api/found", "Bearer token3", "{\"id\":2}"), handler.Requests[2]);
         Assert.Equal(new[] { "answer 1", "answer 2", "answer 3" }, new[] { get, post, fetch });
     }
 }

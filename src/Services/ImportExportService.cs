@@ -1001,18 +1001,21 @@ namespace Administration.Data.Services
             {
                 var defaultLanguage = languages.Where(x => x.Default).FirstOrDefault().Name;
 
-                var mandatoryCustomProperty = userRecord.CustomProperties
-                .FirstOrDefault(x => x.CustomPropertyId == mandatoryCustomProperties.FirstOrDefault().CustomPropertyId
-                            && x.Value.TryGetValue(defaultLanguage, out var value)
-                            && !string.IsNullOrEmpty(value));
-
-                if (mandatoryCustomProperty == null)
+                foreach (var mandatory in mandatoryCustomProperties)
                 {
-                    validationResult.Messages.Add(new ValidationMessage
+                    var mandatoryCustomProperty = userRecord.CustomProperties
+                    .FirstOrDefault(x => x.CustomPropertyId == mandatory.CustomPropertyId
+                                && x.Value.TryGetValue(defaultLanguage, out var value)
+                                && !string.IsNullOrEmpty(value));
+
+                    if (mandatoryCustomProperty == null)
                     {
-                        MessageType = "Error",
-                        Message = $"Custom Property: The custom property '{mandatoryCustomProperties.First().Reference}' is mandatory. Please add a value for your default language."
-                    });
+                        validationResult.Messages.Add(new ValidationMessage
+                        {
+                            MessageType = "Error",
+                            Message = $"Custom Property: The custom property '{mandatory.Reference}' is mandatory. Please add a value for your default language."
+                        });
+                    }
                 }
             }
             return validationResult;

@@ -206,7 +206,7 @@ public class MyusersUserDataService : ExternalUserDataService, IMyusersUserDataS
                 SELECT @Result
 ";
         using var connection = new SqlConnection(connectionString);
-        await connection.ExecuteReaderAsync(sql, new
+        var result = await connection.ExecuteScalarAsync<string>(sql, new
         {
             organisationId,
             name,
@@ -218,6 +218,10 @@ public class MyusersUserDataService : ExternalUserDataService, IMyusersUserDataS
             createdBy,
             orgType
         });
+        if (result != "Success")
+        {
+            throw new InvalidOperationException(result);
+        }
     }
 
     private async Task UpdateOrgOrGroup(Guid organisationId, Organisation model, string tenantId)
@@ -290,11 +294,11 @@ public class MyusersUserDataService : ExternalUserDataService, IMyusersUserDataS
 
                     UPDATE ef_organisationUser
 	                SET DeletedOn = GETDATE(), DeletedBy = '00000000-0000-0000-0000-000000000000'
-	                WHERE organisationId = @id
+	                WHERE organisationId = @id AND EXISTS (SELECT 1 FROM ef_organisation WHERE id = @id AND RootId = @tenantId)
 
                     UPDATE ef_OrganisationAdministrator
 	                SET DeletedOn = GETDATE(), DeletedBy = '00000000-0000-0000-0000-000000000000'
-	                WHERE organisationId = @id
+	                WHERE organisationId = @id AND EXISTS (SELECT 1 FROM ef_organisation WHERE id = @id AND RootId = @tenantId)
             
 	                UPDATE ef_organisation 
 	                SET DeletedOn = GETDATE(), DeletedBy = '00000000-0000-0000-0000-000000000000'
@@ -502,7 +506,7 @@ public class MyusersUserDataService : ExternalUserDataService, IMyusersUserDataS
                     BEGIN
                         ROLLBACK TRANSACTION;
                     END
-                    SET @Result = ERROR_MESSAGE()
+                    THROW;
                 END CATCH
 
 	                --RETURN THE ORGS THE USER HAS BEEN DELETED FROM

@@ -217,7 +217,8 @@ LEFT JOIN
                     var parentOrgId = await _connectionProvider.ExecuteScalarAsync<Guid>(GetParentOrgIdByOrganisationId, new[] { new SqlParameter("organisationId", organisationId) });
                     await ExecuteNonQueryStoredProcedureAsync(OrganisationCreateSP, new[] {
                     new SqlParameter("parentId", parentOrgId),
-                    new SqlParameter("organisation",org)
+                    new SqlParameter("organisation",org),
+                    new SqlParameter("tenantId", tenantId)
                 });
                 }
             }

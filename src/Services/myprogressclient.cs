@@ -42,6 +42,7 @@ namespace Administration.Data.Services
             if (!response.IsSuccessStatusCode)
             {
                 _logger.LogError("API call to {@Url} for system {@SystemUrl} was not successful. Error {Error}", url, systemUrl, responseAsString);
+                response.EnsureSuccessStatusCode();
             }
 
             return responseAsString;
@@ -69,6 +70,7 @@ namespace Administration.Data.Services
             if (!response.IsSuccessStatusCode)
             {
                 _logger.LogError("Fetch from {@Url} for system {@SystemUrl} was not successful. Error {Error}", url, systemUrl, responseAsString);
+                response.EnsureSuccessStatusCode();
             }
 
             return responseAsString;

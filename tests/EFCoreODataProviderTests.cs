@@ -1,5 +1,7 @@
+using Administration.Data.EFCore;
 using Administration.Data.Services;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 namespace Administration.Data.Tests;
@@ -25,5 +27,26 @@ public class EFCoreODataProviderTests
         Assert.Contains("[dbo].[OrganisationsListing]", sql);
         Assert.Contains("[dbo].[UserCustomPropertiesListing]", sql);
         Assert.NotNull(context.Model.FindEntityType(typeof(Models.Structure.Listing.ListGroup))?.FindNavigation("CustomProperties"));
+    }
+
+    [Fact]
+    public void ScopedFactory_DisposesTheContext_WhenItsConnectionCannotBeOpened()
+    {
+        var contexts = new Contexts();
+        using var library = new Library(replace: s => s.AddSingleton<IDbContextFactory<EFCoreODataProvider>>(contexts));
+
+        Assert.ThrowsAny<InvalidOperationException>(() => library.Get<EFCoreODataProviderScopedFactory>().CreateDbContext());
+        Assert.Throws<ObjectDisposedException>(() => Assert.Single(contexts.Made).Model);
+    }
+
+    private sealed class Contexts : IDbContextFactory<EFCoreODataProvider>
+    {
+        public List<EFCoreODataProvider> Made { get; } = new();
+
+        public EFCoreODataProvider CreateDbContext()
+        {
+            Made.Add(new EFCoreODataProvider(new DbContextOptionsBuilder<EFCoreODataProvider>().UseSqlServer("Server=localhost").Options));
+            return Made[^1];
+        }
     }
 }

@@ -43,7 +43,8 @@ namespace Administration.Data.EFCore
         public EFCoreODataProvider CreateDbContext() 
         {
                 var context = _pooledFactory.CreateDbContext();
-
+            try
+            {
                 // The connection string is set before the connection is opened, so the open goes
                 // to the request's database.
                 context.Database.SetConnectionString(_dynamicConnectionStringProvider.GetConnectionString());
@@ -79,6 +80,13 @@ namespace Administration.Data.EFCore
                 // The caller owns the returned context and its open connection, and is responsible
                 // for disposing them.
                 return context;
+            }
+            catch
+            {
+                // A failed open or session-context command leaves the caller nothing to dispose.
+                context.Dispose();
+                throw;
+            }
         }  
     }
 }

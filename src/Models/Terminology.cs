@@ -129,7 +129,7 @@ namespace Administration.Data.Models {
         public const string GradingDefault = "grading system";
         public const string GradingPluralDefault = "grading systems";
         public const string GradeDefault = "grade";
-        public const string GradePluralDefault = "graded";
+        public const string GradePluralDefault = "grades";
         public const string WorkflowsDefault = "workflow";
         public const string WorkflowsPluralDefault = "workflows";
         public const string WorkflowDefinitionDefault = "definition";

@@ -178,6 +178,11 @@ namespace Administration.Data.Services
                             importResult.Messages.Add(msg);
                         }
                     }
+
+                    if (importedObject is null)
+                    {
+                        importResult.Messages.Add(new ImportReturnMessage { MessageType = "Error", Message = "Failed to create " + typeof(T).Name });
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -1032,6 +1037,11 @@ namespace Administration.Data.Services
                         UseHeaderRow = false
                     }
                 }).Tables[0];
+
+                if (dataTable.Rows.Count == 0)
+                {
+                    return dataTable;
+                }
 
                 var headers = new List<string>();
                 var headerRow = dataTable.Rows[0];

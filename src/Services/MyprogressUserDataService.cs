@@ -98,7 +98,7 @@ namespace Administration.Data.Services
             {
                 using (SqlConnection connection = new SqlConnection(connString))
                 {
-                    var result = await connection.QuerySingleAsync<int?>(sql, new { organisationId });
+                    var result = await connection.QuerySingleOrDefaultAsync<int?>(sql, new { organisationId });
                     return result; ;
                 }
             }
@@ -346,7 +346,7 @@ END
             catch (Exception ex)
             {
                 _logger.LogError(ex, $"Problem creating organisationInt ", new object[0]);
-                return 0;
+                throw;
             }
         }
         private async Task<int> CreateOrganisationInt(string name, string connString, Guid parentId)

@@ -81,6 +81,11 @@ FOR JSON PATH, WITHOUT_ARRAY_WRAPPER
 
         public async Task<List<Role>> GetRolesByReferences(List<string> references, string organisationId)
         {
+            if (references.Count == 0)
+            {
+                return new List<Role>();
+            }
+
             var referenceParameters = references;
             // If your references are strings, create a parameterized list for IN clause
             var parameters = new List<SqlParameter>

@@ -370,7 +370,7 @@ namespace Administration.Data.Services
 
                 string query = string.Format(GetGroupsByReferencesQuery, referenceList.ToString());
 
-                List<GroupReferenceResult> batchResults = await _connectionProvider.ExecuteListQueryAsync<GroupReferenceResult>(query.ToString(), parameters.ToArray());
+                List<GroupReferenceResult> batchResults = await _connectionProvider.ExecuteListQueryAsync<GroupReferenceResult>(query, parameters.ToArray());
 
                 foreach (GroupReferenceResult item in batchResults)
                 {
@@ -452,7 +452,7 @@ namespace Administration.Data.Services
         {
             var groupJson = JsonSerializer.Serialize(group, _jsonSerializerOptions);
 
-            Guid groupId = await _connectionProvider.ExecuteScalarStoredProcedureAsync<System.Guid>(GroupCreateSP,
+            Guid groupId = await _connectionProvider.ExecuteScalarStoredProcedureAsync<Guid>(GroupCreateSP,
                    new SqlParameter("group", groupJson));
 
             try
@@ -530,7 +530,7 @@ where [Reference] = @GroupReference
         {
             var groupJson = JsonSerializer.Serialize(group, _jsonSerializerOptions);
 
-            Guid groupId = await _noHierachyConnectionProvider.ExecuteScalarStoredProcedureAsync<System.Guid>(GroupCreateSP,
+            Guid groupId = await _noHierachyConnectionProvider.ExecuteScalarStoredProcedureAsync<Guid>(GroupCreateSP,
                    new SqlParameter("group", groupJson));
 
             try
@@ -621,7 +621,7 @@ where [Reference] = @GroupReference
 
                 string query = string.Format(GetUsersInGroupsByReferencesQuery, referenceList.ToString());
 
-                List<UserInGroup> batchResults = await _connectionProvider.ExecuteListQueryAsync<UserInGroup>(query.ToString(), parameters.ToArray());
+                List<UserInGroup> batchResults = await _connectionProvider.ExecuteListQueryAsync<UserInGroup>(query, parameters.ToArray());
 
                 result.AddRange(batchResults);
 

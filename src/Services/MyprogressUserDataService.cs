@@ -82,7 +82,7 @@ namespace Administration.Data.Services
             }
             catch (Exception ex)
             {
-                _logger.LogError(ex, $"Problem  creating  user record {userName} for user {userId}", new object[0]);
+                _logger.LogError(ex, $"Problem  creating  user record {userName} for user {userId}");
                 throw;
             }
 
@@ -99,12 +99,12 @@ namespace Administration.Data.Services
                 using (SqlConnection connection = new SqlConnection(connString))
                 {
                     var result = await connection.QuerySingleOrDefaultAsync<int?>(sql, new { organisationId });
-                    return result; ;
+                    return result;
                 }
             }
             catch (Exception ex)
             {
-                _logger.LogError(ex, $"Problem retrieving orgId ", new object[0]);
+                _logger.LogError(ex, $"Problem retrieving orgId ");
                 throw;
             }
         }
@@ -146,7 +146,7 @@ END
             }
             catch (Exception ex)
             {
-                _logger.LogError(ex, $"Problem updating role {roleName} for user {userId}", new object[0]);
+                _logger.LogError(ex, $"Problem updating role {roleName} for user {userId}");
                 throw;
             }
         }
@@ -158,7 +158,7 @@ END
             string referer = tenant.PrimaryUrl;
             string shortcode = null;
             var connString = await _applicationSettingsProvider.GetMPConnectionStringFromReplyUrlOrShortCodeAsync(referer, shortcode);
-            var name = model.Name.Where(a => !string.IsNullOrEmpty(a.Value)).First().Value.ToString();
+            var name = model.Name.Where(a => !string.IsNullOrEmpty(a.Value)).First().Value;
             var orgInt = await CreateOrganisationInt(name, connString, parentId);
             if (model.GroupTypes != null)
             {
@@ -226,14 +226,14 @@ END
             }
             catch (Exception ex)
             {
-                _logger.LogError(ex, $"Problem creating organisations {model.ShortName} for organisation {model.OrganisationId}", new object[0]);
+                _logger.LogError(ex, $"Problem creating organisations {model.ShortName} for organisation {model.OrganisationId}");
                 throw;
             }
 
         }
         private async Task CreateGroupTypes(GroupType gt, int orgInt, string connString)
         {
-            var name = gt.Name.Where(a => !string.IsNullOrEmpty(a.Value)).First().Value.ToString();
+            var name = gt.Name.Where(a => !string.IsNullOrEmpty(a.Value)).First().Value;
             var sql = $@"
 				IF NOT EXISTS (
     SELECT 1 FROM [dbo].[ef_GroupType] WHERE [Id] = @GroupTypeId
@@ -269,7 +269,7 @@ END
             }
             catch (Exception ex)
             {
-                _logger.LogError(ex, $"Problem creating geoup type {name} for organisation {gt.GroupTypeId}", new object[0]);
+                _logger.LogError(ex, $"Problem creating geoup type {name} for organisation {gt.GroupTypeId}");
                 throw;
             }
         }
@@ -280,7 +280,7 @@ END
             string referer = tenant.PrimaryUrl;
             string shortcode = null;
             var connString = await _applicationSettingsProvider.GetMPConnectionStringFromReplyUrlOrShortCodeAsync(referer, shortcode);
-            var name = model.Name.Where(a => !string.IsNullOrEmpty(a.Value)).First().Value.ToString();
+            var name = model.Name.Where(a => !string.IsNullOrEmpty(a.Value)).First().Value;
 
 
             var gracePeriodValue = model.CustomProperties?.FirstOrDefault(p => p.Reference == "gracePeriod")?.Value.FirstOrDefault(v => v.Value != null).Value;
@@ -323,7 +323,7 @@ END
             }
             catch (Exception ex)
             {
-                _logger.LogError(ex, $"Problem creating organisations {model.ShortName} for organisation {model.OrganisationId}", new object[0]);
+                _logger.LogError(ex, $"Problem creating organisations {model.ShortName} for organisation {model.OrganisationId}");
                 throw;
             }
         }
@@ -340,12 +340,12 @@ END
                 using (SqlConnection connection = new SqlConnection(connString))
                 {
                     var result = await connection.QuerySingleAsync<int?>(sql, new { organisationId });
-                    return result; ;
+                    return result;
                 }
             }
             catch (Exception ex)
             {
-                _logger.LogError(ex, $"Problem creating organisationInt ", new object[0]);
+                _logger.LogError(ex, $"Problem creating organisationInt ");
                 throw;
             }
         }
@@ -379,7 +379,7 @@ END
             }
             catch (Exception ex)
             {
-                _logger.LogError(ex, $"Problem creating organisationInt ", new object[0]);
+                _logger.LogError(ex, $"Problem creating organisationInt ");
                 throw;
             }
 
@@ -397,7 +397,7 @@ END
 
 
             var connString = await _applicationSettingsProvider.GetMPConnectionStringFromReplyUrlOrShortCodeAsync(referer, shortcode);
-            var name = model.Name.Where(a => !string.IsNullOrEmpty(a.Value)).First().Value.ToString();
+            var name = model.Name.Where(a => !string.IsNullOrEmpty(a.Value)).First().Value;
             if (model.Users != null)
             {
                 foreach (var u in model.Users)
@@ -460,7 +460,7 @@ END
             }
             catch (Exception ex)
             {
-                _logger.LogError(ex, $"Problem creating organisations {model.Name} for organisation {model.GroupId}", new object[0]);
+                _logger.LogError(ex, $"Problem creating organisations {model.Name} for organisation {model.GroupId}");
                 throw;
             }
 
@@ -477,7 +477,7 @@ END
 
 
             var connString = await _applicationSettingsProvider.GetMPConnectionStringFromReplyUrlOrShortCodeAsync(referer, shortcode);
-            var name = model.Name.Where(a => !string.IsNullOrEmpty(a.Value)).First().Value.ToString();
+            var name = model.Name.Where(a => !string.IsNullOrEmpty(a.Value)).First().Value;
             if (model.Users != null)
             {
                 foreach (var u in model.Users)
@@ -513,7 +513,7 @@ END
             }
             catch (Exception ex)
             {
-                _logger.LogError(ex, $"Problem updating organisations {model.Name} for organisation {model.GroupId}", new object[0]);
+                _logger.LogError(ex, $"Problem updating organisations {model.Name} for organisation {model.GroupId}");
                 throw;
             }
         }
@@ -541,7 +541,7 @@ END
             }
             catch (Exception ex)
             {
-                _logger.LogError(ex, $"Problem deleteing group/organisation for id {id}", new object[0]);
+                _logger.LogError(ex, $"Problem deleteing group/organisation for id {id}");
                 throw;
             }
         }
@@ -578,7 +578,7 @@ DELETE FROM [dbo].[aspnet_Users] WHERE UserID =@userId";
             }
             catch (Exception ex)
             {
-                _logger.LogError(ex, $"Problem deleteing user for id {userId}", new object[0]);
+                _logger.LogError(ex, $"Problem deleteing user for id {userId}");
                 throw;
             }
         }
@@ -648,7 +648,7 @@ WHERE OrganisationId= @originalOrganisationId AND UserId =@userId";
                 }
                 catch (Exception ex)
                 {
-                    _logger.LogError(ex, $"Problem updating {organisationId} for user {userId}", new object[0]);
+                    _logger.LogError(ex, $"Problem updating {organisationId} for user {userId}");
 
                     throw;
                 }
@@ -673,7 +673,7 @@ WHERE OrganisationId= @originalOrganisationId AND UserId =@userId";
             }
             catch (Exception ex)
             {
-                _logger.LogError(ex, $"Problem checking if user exists", new object[0]);
+                _logger.LogError(ex, $"Problem checking if user exists");
                 throw;
             }
         }
@@ -696,7 +696,7 @@ WHERE OrganisationId= @originalOrganisationId AND UserId =@userId";
             }
             catch (Exception ex)
             {
-                _logger.LogError(ex, $"Problem clearing down groups for user {userId}", new object[0]);
+                _logger.LogError(ex, $"Problem clearing down groups for user {userId}");
                 throw;
             }
         }
@@ -722,7 +722,7 @@ WHERE OrganisationId= @originalOrganisationId AND UserId =@userId";
             }
             catch (Exception ex)
             {
-                _logger.LogError(ex, $"Problem getting is nominated assessor", new object[0]);
+                _logger.LogError(ex, $"Problem getting is nominated assessor");
                 throw;
             }
         }
@@ -748,7 +748,7 @@ WHERE OrganisationId= @originalOrganisationId AND UserId =@userId";
             }
             catch (Exception ex)
             {
-                _logger.LogError(ex, $"Problem getting is assessor", new object[0]);
+                _logger.LogError(ex, $"Problem getting is assessor");
                 throw;
             }
         }

@@ -244,7 +244,7 @@ FOR JSON PATH, WITHOUT_ARRAY_WRAPPER";
         var query = string.Format(GetOrganisationsByReferencesQuery, paramNames);
 
         var results = await _connectionProvider.ExecuteListQueryAsync<OrganisationReferenceResult>(
-        query.ToString(),
+        query,
             [.. sqlParams]
         );
 

@@ -86,7 +86,6 @@ FOR JSON PATH, WITHOUT_ARRAY_WRAPPER
                 return new List<Role>();
             }
 
-            var referenceParameters = references;
             // If your references are strings, create a parameterized list for IN clause
             var parameters = new List<SqlParameter>
             {
@@ -95,15 +94,15 @@ FOR JSON PATH, WITHOUT_ARRAY_WRAPPER
 
             // Create unique parameter names for each reference value
             var paramBuilder = new StringBuilder();
-            for (int i = 0; i < referenceParameters.Count; i++)
+            for (int i = 0; i < references.Count; i++)
             {
                 var paramName = $"@Reference{i}"; // Unique parameter name for each reference
 
                 paramBuilder.Append(paramName);
-                if (i < referenceParameters.Count - 1) paramBuilder.Append(", "); // Add a comma between parameter names
+                if (i < references.Count - 1) paramBuilder.Append(", "); // Add a comma between parameter names
 
                 // Add each reference value as an individual parameter
-                parameters.Add(new SqlParameter(paramName, referenceParameters[i]));
+                parameters.Add(new SqlParameter(paramName, references[i]));
             }
 
             // Build the SQL query with the dynamically created parameter names

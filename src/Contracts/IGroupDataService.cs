@@ -26,7 +26,7 @@ public interface IGroupDataService
     Task<List<GroupRecord>> GetGroupsForBulkExport(Guid organisationId, bool includeArchived);
     Task<List<UserInGroup>> GetUsersInGroupsByReferencesAsync(List<string> groupReferences, string topLevelOrgId);
     Task<List<UserInGroup>> GetUsersInTenantAsync(string tenantId);
-    Task<int> RemoveAllUsersFromGroup(string groupId1, string topLevelOrgId);
-    Task<int> RemoveUserFromGroupByUserId3(string groupId1, string userId3, string topLevelOrgId);
-    Task<int> DeleteGroupByIdentifier(string groupId1, string topLevelOrgId);
+    Task<int> RemoveAllUsersFromGroup(string reference, string topLevelOrgId);
+    Task<int> RemoveUserFromGroupByUserId3(string reference, string userId3, string topLevelOrgId);
+    Task<int> DeleteGroupByIdentifier(string reference, string topLevelOrgId);
 }

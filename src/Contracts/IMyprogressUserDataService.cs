@@ -7,10 +7,10 @@ namespace Administration.Data.Contracts
     {
         Task CreateGroup(Guid groupId, Guid organisationId, Group group, string tenantId);
         Task UpdateGroup(Guid groupId, Guid organisationId, Group group, string tenantId);
-        Task CreateOrganisation(Guid guid, Guid parentId, Organisation model, string tenantId);
-        Task UpdateOrganisation(Guid guid, Organisation model, string tenantId);
+        Task CreateOrganisation(Guid organisationId, Guid parentId, Organisation model, string tenantId);
+        Task UpdateOrganisation(Guid organisationId, Organisation model, string tenantId);
         Task CreateUser(User user, Guid userId, string userId2, Guid organisationId, string userName, string email,
-            string password, string roleName);
+            string tenantId, string roleName);
         Task DeleteOrganisationGroup(Guid id, string tenantId);
         Task DeleteUser(Guid id, string tenantId);
         Task UpdateUser(User user, Guid id, Guid organisationId, string tenantId, Guid originalOrganisationId);

@@ -8,8 +8,8 @@ namespace Administration.Data.Contracts
     {
         Task CreateGroup(Guid groupId, Guid organisationId, string createdBy, Group model, string tenantId);
         Task UpdateGroup(Guid groupId, Guid organisationId, Group group, string tenantId);
-        Task CreateOrganisation(Guid guid, Guid parentId, string rootId, string creator, Organisation model, string tenantId);
-        Task UpdateOrganisation(Guid guid, Organisation model, string tenantId);
+        Task CreateOrganisation(Guid organisationId, Guid parentId, string rootId, string createdBy, Organisation model, string tenantId);
+        Task UpdateOrganisation(Guid organisationId, Organisation model, string tenantId);
         Task DeleteOrgOrGroup(Guid id, string tenantId);
         Task CreateUser(User user, Guid userId, string organisationId, string userName, string email,
             string tenantId);

@@ -61,10 +61,10 @@ LEFT JOIN
         {
             try
             {
-                var serta = JsonSerializer.Serialize(org, _jsonSerializerOptions);
+                var json = JsonSerializer.Serialize(org, _jsonSerializerOptions);
                 await ExecuteNonQueryStoredProcedureAsync(OrganisationCreateSP, new[] {
                 new SqlParameter("parentId", parentId),
-                new SqlParameter("organisation",serta),
+                new SqlParameter("organisation",json),
                 new SqlParameter("tenantId", tenantId)
             });
             }
@@ -79,9 +79,9 @@ LEFT JOIN
         {
             try
             {
-                var serta = JsonSerializer.Serialize(gr, _jsonSerializerOptions);
+                var json = JsonSerializer.Serialize(gr, _jsonSerializerOptions);
                 await ExecuteNonQueryStoredProcedureAsync(GroupCreateSP, new[] {
-                new SqlParameter("group",serta),
+                new SqlParameter("group",json),
                 new SqlParameter("tenantId", tenantId)
             });
             }
@@ -96,9 +96,9 @@ LEFT JOIN
         {
             try
             {
-                var serta = JsonSerializer.Serialize(u, _jsonSerializerOptions);
+                var json = JsonSerializer.Serialize(u, _jsonSerializerOptions);
                 await ExecuteNonQueryStoredProcedureAsync(UserCreateSP, new[] {
-                new SqlParameter("user", serta),
+                new SqlParameter("user", json),
                 new SqlParameter("tenantId", tenantId)
             });
             }
@@ -174,12 +174,12 @@ LEFT JOIN
             try
             {
                 var exists = await GetGroupById(groupId, _reportingConnectionString, tenantId);
-                var serta = JsonSerializer.Serialize(gr, _jsonSerializerOptions);
+                var json = JsonSerializer.Serialize(gr, _jsonSerializerOptions);
                 if (exists.HasValue && exists.Value)
                 {
                     await ExecuteNonQueryStoredProcedureAsync(GroupUpdateSP, new[] {
                     new SqlParameter("groupId", groupId),
-                    new SqlParameter("group", serta),
+                    new SqlParameter("group", json),
                     new SqlParameter("tenantId", tenantId)
                 });
                 }
@@ -187,7 +187,7 @@ LEFT JOIN
                 {
                     await ExecuteNonQueryStoredProcedureAsync(GroupCreateSP, new[] {
                     new SqlParameter("groupId", groupId),
-                    new SqlParameter("group", serta),
+                    new SqlParameter("group", json),
                     new SqlParameter("tenantId", tenantId)
                 });
                 }
@@ -203,7 +203,7 @@ LEFT JOIN
         {
             try
             {
-                var exists = await GetOrgnaisationById(organisationId, _reportingConnectionString, tenantId);
+                var exists = await GetOrganisationById(organisationId, _reportingConnectionString, tenantId);
                 if (exists.HasValue && exists.Value)
                 {
                     await ExecuteNonQueryStoredProcedureAsync(OrganisationUpdateSP, new[] {
@@ -229,7 +229,7 @@ LEFT JOIN
             return organisationId;
         }
 
-        private async Task<bool?> GetOrgnaisationById(Guid organisationId, string connString, string tenantId)
+        private async Task<bool?> GetOrganisationById(Guid organisationId, string connString, string tenantId)
         {
             string sql = @"
          select top 1 cast(1 as bit) as [exists] FROM [dbo].[Organisations] WHERE [OrganisationId] = @organisationId
@@ -289,18 +289,18 @@ LEFT JOIN
             {
                 var exists = await GetUserById(userId, _reportingConnectionString, tenantId);
                 u.Emails = u.Emails.Where(a => a.EmailAddress != u.Email).ToList();
-                var serta = JsonSerializer.Serialize(u, _jsonSerializerOptions);
+                var json = JsonSerializer.Serialize(u, _jsonSerializerOptions);
                 if (exists.HasValue && exists.Value)
                 {
                     await ExecuteNonQueryStoredProcedureAsync(UserUpdateSP, new[] {
                     new SqlParameter("userId", userId),
-                    new SqlParameter("user", serta),
+                    new SqlParameter("user", json),
                     new SqlParameter("tenantId", tenantId) });
                 }
                 else
                 {
                     await ExecuteNonQueryStoredProcedureAsync(UserCreateSP, new[] {
-                        new SqlParameter("user", serta),
+                        new SqlParameter("user", json),
                         new SqlParameter("tenantId", tenantId) });
                 }
             }

@@ -198,10 +198,10 @@ UPDATE [dbo].[Tenants]
 
         public async Task<List<LocalizationModel>> UpdateTenantLanguages(Guid tenantId, List<LocalizationModel> localizations)
         {
-            var localiz = JsonSerializer.Serialize(localizations, _jsonSerializerOptions);
+            var localizationsJson = JsonSerializer.Serialize(localizations, _jsonSerializerOptions);
             await _connectionProvider.ExecuteNonQueryStoredProcedureAsync(TenantLanguagesUpdateSP,
             new SqlParameter[]{
-                new SqlParameter("localizations", localiz)
+                new SqlParameter("localizations", localizationsJson)
             });
             return await GetTenantLanguages(tenantId);
         }

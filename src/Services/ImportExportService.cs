@@ -523,7 +523,7 @@ namespace Administration.Data.Services
             {
                 var lookedUpOrganisationId = await _organisationDataService.GetOrganisationIdByReferenceAsync(groupIntegrationModel.OrgReference);
 
-                if (lookedUpOrganisationId.HasValue && lookedUpOrganisationId.HasValue && lookedUpOrganisationId != Guid.Empty)
+                if (lookedUpOrganisationId.HasValue && lookedUpOrganisationId != Guid.Empty)
                 {
                     groupIntegrationModel.OrganisationId = (Guid)lookedUpOrganisationId;
 
@@ -542,7 +542,7 @@ namespace Administration.Data.Services
                 {
                     var lookedUpGroupId = await _groupDataService.GetGroupIdByReferenceAsync(groupIntegrationModel.GroupIdentifier);
 
-                    if (lookedUpGroupId.HasValue && lookedUpGroupId.HasValue && lookedUpGroupId != Guid.Empty)
+                    if (lookedUpGroupId.HasValue && lookedUpGroupId != Guid.Empty)
                     {
                         groupIntegrationModel.GroupId = lookedUpGroupId.Value;
 
